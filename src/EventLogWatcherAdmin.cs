@@ -196,10 +196,11 @@ namespace EventLogWatcher.Services
 					else
 					{
 						// Without a saved position, at most the last 250 entries are scanned, e.g.
-						// 1000 entries gives index 999 and scanning stops above 749.
+						// 1000 entries gives index 999 and scanning stops above 749; a smaller log
+						// is scanned whole, down to index 0.
 						if (LogEventRecordNumber < 250)
 						{
-							CurrentRecordNumber = LogEventRecordNumber;
+							CurrentRecordNumber = -1;
 						}
 						else
 						{
