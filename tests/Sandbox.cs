@@ -32,7 +32,7 @@ namespace EventLogWatcher.Tests
 			// Mono reads MONO_REGISTRY_PATH once a process, so the tests run here share one root and
 			// each writes its own Parameters key.
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
-			Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+			Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
 		}
 
 		public Sandbox()
