@@ -23,7 +23,6 @@ namespace EventLogWatcher.Tests
 		public const string KEY = "SYSTEM\\CurrentControlSet\\Services\\EventLogWatcher\\Parameters";
 
 		public readonly string Dir;
-		public readonly string MailDir;
 		private readonly string m_oldDir;
 		private Process m_smtp;
 
@@ -38,7 +37,6 @@ namespace EventLogWatcher.Tests
 		public Sandbox()
 		{
 			Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			MailDir = Path.Combine(Dir, "mail", "new");
 			Directory.CreateDirectory(Dir);
 			m_oldDir = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = Dir;
@@ -70,8 +68,6 @@ namespace EventLogWatcher.Tests
 
 		public static long[] Ids(string log)
 		{
-			if (!EventLog.Exists(log))
-				return new long[0];
 			using (EventLog el = new EventLog(log))
 				return el.Entries.Cast<EventLogEntry>().Select(e => e.InstanceId).ToArray();
 		}
@@ -106,7 +102,8 @@ namespace EventLogWatcher.Tests
 
 		public string[] Mails()
 		{
-			return Directory.Exists(MailDir) ? Directory.GetFiles(MailDir).Select(File.ReadAllText).ToArray() : new string[0];
+			string mailDir = Path.Combine(Dir, "mail", "new");
+			return Directory.Exists(mailDir) ? Directory.GetFiles(mailDir).Select(File.ReadAllText).ToArray() : new string[0];
 		}
 
 		public static void WaitFor(Func<bool> condition)
