@@ -109,6 +109,7 @@ namespace EventLogWatcher.Services
 			"EventLogWatcher",
 			"My Service \"EventLogWatcher\" is Shutdown",
 			EventLogEntryType.Information, 10005, 0);
+			m_shutdownEvent.Set();
 			base.OnShutdown();
 		}
 
@@ -191,6 +192,12 @@ namespace EventLogWatcher.Services
 							// pass, written by EventLogWatcherLogFile.
 							CurrentRecordNumber = Convert.ToInt32(sr.ReadLine());
 							sr.Close();
+						}
+						// A saved position above the newest index means the log was cleared, so
+						// every entry in it is new.
+						if (CurrentRecordNumber > LogEventRecordNumber)
+						{
+							CurrentRecordNumber = -1;
 						}
 					}
 					else
@@ -492,8 +499,8 @@ namespace EventLogWatcher.Services
 						SmtpClient smtp = new SmtpClient(smtpServer, smtpPort);
 						try
 						{
-							// A send failure is logged only; the position file is kept, so those
-							// entries are not resent next pass.
+							// A send failure drops the position file, so the next pass scans as
+							// without a saved position and mails those entries again.
 							smtp.Send(MyMailMessage);
 						}
 						catch (Exception ex)
@@ -502,10 +509,14 @@ namespace EventLogWatcher.Services
 							"EventLogWatcher",
 							ex.Message + "\r\n" + (ex.InnerException != null ? ex.InnerException.Message : ""),
 							EventLogEntryType.Error, 20004, 0);
+							// The attachment holds the file open until the message is disposed.
+							MyMailMessage.Dispose();
+							System.IO.File.Delete(FILE_NAME);
 						}
 						// Disposing the message also releases the attachment's file handle, so the
 						// next pass can delete the file.
 						MyMailMessage.Dispose();
+						smtp.Dispose();
 					}
 					else
 					{

@@ -63,6 +63,14 @@ namespace EventLogWatcher.Tests
 				Sandbox.Run(service, "Execute");
 				Assert.Equal(text, File.ReadAllText(FILE_NAME));
 				Assert.Equal(2, box.Mails().Length);
+
+				// ###### Очищенный журнал просматривается заново
+				using (EventLog el = new EventLog("Watched"))
+					el.Clear();
+				Sandbox.Write("Watched", EventLogEntryType.Error, "failure after clear");
+				Sandbox.Run(service, "Execute");
+				Assert.Contains("failure after clear", File.ReadAllText(FILE_NAME));
+				Assert.Equal(3, box.Mails().Length);
 			}
 		}
 
@@ -93,7 +101,9 @@ namespace EventLogWatcher.Tests
 				Sandbox.WaitFor(() => !Directory.Exists("/proc/" + pid) || File.ReadAllText("/proc/" + pid + "/cmdline") == "");
 
 				// ###### mono-service никогда не посылает shutdown
-				Sandbox.Run(new EventLogWatcherAdmin(), "OnShutdown");
+				EventLogWatcherAdmin service = new EventLogWatcherAdmin();
+				Sandbox.Run(service, "OnStart", (object)new string[0]);
+				Sandbox.Run(service, "OnShutdown");
 				Assert.Contains(10005L, Sandbox.Ids("Application"));
 			}
 		}
@@ -125,7 +135,7 @@ namespace EventLogWatcher.Tests
 		{
 			using (Sandbox box = new Sandbox())
 			{
-				box.Parameters("Watched", Sandbox.FreePort());
+				box.Parameters("Watched", box.StartSmtp());
 				// 253 entries give index 252, so scanning stops above index 2.
 				for (int i = 0; i < 253; i++)
 				{
@@ -157,7 +167,7 @@ namespace EventLogWatcher.Tests
 			}
 			using (Sandbox box = new Sandbox())
 			{
-				box.Parameters(null, Sandbox.FreePort());
+				box.Parameters(null, box.StartSmtp());
 				Sandbox.Write("Application", EventLogEntryType.Error, "application failure");
 
 				Sandbox.Run(new EventLogWatcherAdmin(), "Execute");
@@ -168,7 +178,7 @@ namespace EventLogWatcher.Tests
 		}
 
 		[Fact]
-		public void MailServerDownIsLoggedAndThePositionKept()
+		public void MailServerDownIsLoggedAndThePositionDropped()
 		{
 			using (Sandbox box = new Sandbox())
 			{
@@ -178,7 +188,7 @@ namespace EventLogWatcher.Tests
 				Sandbox.Run(new EventLogWatcherAdmin(), "Execute");
 
 				Assert.Contains(20004L, Sandbox.Ids("Application"));
-				Assert.StartsWith("0" + Environment.NewLine, File.ReadAllText(FILE_NAME));
+				Assert.False(File.Exists(FILE_NAME));
 			}
 		}
 
