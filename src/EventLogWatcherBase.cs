@@ -60,7 +60,7 @@ namespace EventLogWatcher.Services
 
 				// The result is ignored; any failure must be handled inside Execute or it ends the
 				// worker thread.
-				int result = Execute();
+				Execute();
 			}
 		}
 

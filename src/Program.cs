@@ -1,4 +1,3 @@
-using EventLogWatcher.Services;
 using System.ServiceProcess;
 
 namespace EventLogWatcher.Services
